@@ -16,7 +16,7 @@ namespace SolviDor
     public class SolviDorClient
     {
         private readonly static Logger logger = LogManager.GetCurrentClassLogger();
-        static string serverUrl = "https://api.service.example";
+        static string serverUrl = "";
         static byte[] emptyIv = new byte[16];
         private RestClient client;
         static string remoteCertificateUrl = serverUrl + "/public_cert";
