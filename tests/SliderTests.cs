@@ -95,6 +95,8 @@ namespace Tests
         public void KeepingExistingDataStartsRegionAfterIt()
         {
             var slider = new Slider();
+            slider.EncryptExistingData = true;
+            Assert.Equal(500, slider.SecureDeviceSize);
             slider.EncryptExistingData = false;
             Assert.Equal(400, slider.SecureDeviceSize);
             slider.SecureDeviceSize = 450;

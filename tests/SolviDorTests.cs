@@ -43,6 +43,7 @@ namespace Tests
         {
             var cert = client.getCertificate();
             Assert.Equal("CN=SolviDor stand-in", cert.Subject);
+            Assert.Null(new SolviDorClient().getCertificate());
         }
 
         [Fact]

@@ -27,6 +27,7 @@ namespace SolviDor
 
         public SolviDorClient()
         {
+            client = new RestClient();
         }
 
         public SolviDorClient(string server)
@@ -343,7 +344,7 @@ namespace SolviDor
                 return null;
             }
 
-            if (encryptedPacket.encryptedData == null || encryptedPacket.iv == null)
+            if (encryptedPacket == null || encryptedPacket.encryptedData == null || encryptedPacket.iv == null)
             {
                 return null;
             }

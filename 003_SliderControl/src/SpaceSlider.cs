@@ -153,6 +153,10 @@ namespace SliderControl
         {
             get { return encryptExistingData; }
             set {
+                if (encryptExistingData == value)
+                {
+                    return;
+                }
                 encryptExistingData = value;
                 // When data is kept, the region starts after it and shrinks by dataSize, so its
                 // right edge stays in place. With dataSize 100 and size 300, start becomes 100 and
@@ -566,6 +570,13 @@ namespace SliderControl
             if (disposing && (components != null))
             {
                 components.Dispose();
+            }
+            if (disposing)
+            {
+                foreach (Icon icon in new[] { grey_left2, grey_right2, grey_middle2, grey_left, grey_right, grey_middle, yellow_left, yellow_middle, yellow_right, back_left, back_middle, back_right, red_middle, red_left, red_right, back_cut })
+                {
+                    icon.Dispose();
+                }
             }
             base.Dispose(disposing);
         }
