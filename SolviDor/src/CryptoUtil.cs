@@ -35,9 +35,7 @@ namespace SolviDor
             try
             {
                 BinaryReader reader = new BinaryReader(new CipherStream(new MemoryStream(data, false), cipher, null));
-                result = new byte[data.Length];
-                Array.Clear(result, 0, result.Length);
-                result = reader.ReadBytes(result.Length);
+                result = reader.ReadBytes(data.Length);
             }
             catch (Exception)
             {

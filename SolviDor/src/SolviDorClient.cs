@@ -49,8 +49,8 @@ namespace SolviDor
         public string callInit(X509Certificate2 cert, byte[] ssk)
         {
             byte[] encryptedSsk = encryptByX509(cert, ssk);
-            byte[] resspnse = sendData(dataUrl, encryptedSsk);
-            byte[] rawTsk = decryptData(ssk, resspnse);
+            byte[] response = sendData(dataUrl, encryptedSsk);
+            byte[] rawTsk = decryptData(ssk, response);
             string tsk = string.Empty;
             try
             {
@@ -79,10 +79,10 @@ namespace SolviDor
             String tskBase64 = Convert.ToBase64String(tsk);
             RequestDecryption requestDecryption = new RequestDecryption(id, phoneNumber, password, tskBase64, encDataBase64);
 
-            byte[] toSstSerialized = encodeByNullIV(ssk, requestDecryption);
+            byte[] encryptedRequest = encodeByRandomIv(ssk, requestDecryption);
 
             String endPoint = statusMessageUrl.Replace("{guid}", guid);
-            byte[] encryptedResponse = sendData(endPoint, toSstSerialized);
+            byte[] encryptedResponse = sendData(endPoint, encryptedRequest);
 
             byte[] r = decryptData(ssk, encryptedResponse);
             if (r == null)
@@ -123,10 +123,10 @@ namespace SolviDor
             String dataB64 = Convert.ToBase64String(dataToEncrypt);
             RequestEncryption requestEncryption = new RequestEncryption(dataB64, uid, phoneNumber, password);
 
-            byte[] toSstSerialized = encodeByNullIV(ssk, requestEncryption);
+            byte[] encryptedRequest = encodeByRandomIv(ssk, requestEncryption);
 
             String endPoint = encryptDataUrl.Replace("{guid}", guid);
-            byte[] encryptedResponse = sendData(endPoint, toSstSerialized);
+            byte[] encryptedResponse = sendData(endPoint, encryptedRequest);
 
             byte[] r = decryptData(ssk, encryptedResponse);
 
@@ -195,14 +195,14 @@ namespace SolviDor
                 logger.Error("response is null");
                 return null;
             }
-            String endPoint = Enum.GetName(typeof(HttpStatusCode), response.StatusCode);
-            logger.Debug("endpoint {0}", endPoint);
+            String statusName = Enum.GetName(typeof(HttpStatusCode), response.StatusCode);
+            logger.Debug("endpoint {0}", statusName);
             executeTimeWatch.Stop();
 
             byte[] responseBytes = response.RawBytes;
             if (responseBytes == null)
             {
-                logger.Error("endpoint {0} return null rawbytes for {1}s", endPoint, executeTimeWatch.ElapsedMilliseconds / 1000.0);
+                logger.Error("endpoint {0} return null rawbytes for {1}s", statusName, executeTimeWatch.ElapsedMilliseconds / 1000.0);
                 return null;
             }
 
@@ -265,9 +265,9 @@ namespace SolviDor
             Stopwatch executeTimeWatch = new Stopwatch();
             executeTimeWatch.Start();
 
-            String latinGuid = guid.Replace('+', '-').Replace('/', '_');
+            String urlSafeGuid = guid.Replace('+', '-').Replace('/', '_');
 
-            String endPoint = getLicenseNumberUrl.Replace("{guid}", latinGuid);
+            String endPoint = getLicenseNumberUrl.Replace("{guid}", urlSafeGuid);
 
             RestRequest request = new RestRequest(endPoint, Method.GET);
 
@@ -372,8 +372,8 @@ namespace SolviDor
                 logger.Error("response is null");
                 return null;
             }
-            String endPoint = Enum.GetName(typeof(HttpStatusCode), response.StatusCode);
-            logger.Debug("endpoint {0}", endPoint);
+            String statusName = Enum.GetName(typeof(HttpStatusCode), response.StatusCode);
+            logger.Debug("endpoint {0}", statusName);
             executeTimeWatch.Stop();
 
             if (response.StatusCode == HttpStatusCode.Forbidden)
@@ -413,7 +413,7 @@ namespace SolviDor
             return response.RawBytes;
         }
 
-        private byte[] encodeByNullIV(byte[] ssk, object o)
+        private byte[] encodeByRandomIv(byte[] ssk, object o)
         {
             byte[] bMessage = JsonUtil.serializeObject(o);
             byte[] iv = CryptoUtil.getRandomIv();
