@@ -469,10 +469,10 @@ namespace SliderControl
                     // its last accepted value.
                     if (SecureDeviceSize >= 1 && SecureDeviceSize <= DeviceSize && tmpSecureDeviceSize + intToSize(delta) <= DeviceSize - start)
                     {
-                        long newSDS = tmpSecureDeviceSize + intToSize(delta);
+                        long newSecureDeviceSize = tmpSecureDeviceSize + intToSize(delta);
                         
-                        if (MaxSize > 0 && newSDS > MaxSize) { newSDS = MaxSize; }
-                        SecureDeviceSize = newSDS;
+                        if (MaxSize > 0 && newSecureDeviceSize > MaxSize) { newSecureDeviceSize = MaxSize; }
+                        SecureDeviceSize = newSecureDeviceSize;
 
                         if (SecureDeviceSize < Minsize) { SecureDeviceSize = Minsize; }
                         if (SecureDeviceSize <= 1) { SecureDeviceSize = 2; }
@@ -532,11 +532,11 @@ namespace SliderControl
 
             if (deviceSize == 0)
             {
-                return (int)0;
+                return 0;
             }
             else
             {
-                return (int)(((double)size / (double)deviceSize) * width);
+                return (int)((double)size / deviceSize * width);
             }
 
         }
@@ -552,11 +552,11 @@ namespace SliderControl
 
             if (width == 0)
             {
-                return (int)0;
+                return 0;
             }
             else
             {
-                return (int)((double)deviceSize * (double)x / (double)width);
+                return (int)((double)deviceSize * x / width);
             }
 
         }

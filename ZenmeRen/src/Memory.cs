@@ -20,12 +20,12 @@ namespace ZenmeRen
 
         protected override void Write(LogEventInfo logEvent)
         {
-            var X = Process.GetCurrentProcess().ProcessName;
-            var Y = Layout.Render(logEvent);
+            var processName = Process.GetCurrentProcess().ProcessName;
+            var message = Layout.Render(logEvent);
 
             // Every message carries the level name, such as "Info", and the process name; the
             // returned int is ignored.
-            Wrapper.Log(logEvent.Level.ToString(), X, Y);
+            Wrapper.Log(logEvent.Level.ToString(), processName, message);
         }
     }
 }
